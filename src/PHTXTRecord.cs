@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 using System.Security.Cryptography;
-using Makaretu.Dns;
+
 
 namespace ScreensConnect
 {

@@ -203,7 +203,7 @@ namespace ScreensConnect
             try
             {
                 WebClient myWebClient = new WebClient();
-                string result = myWebClient.DownloadString("https://garnenix.com/icanhazip");
+                string result = myWebClient.DownloadString(AppSettings.IPEchoURL);
                 ip = IPAddress.Parse(result.TrimEnd());
                 return (ip, null);
             }
@@ -452,7 +452,7 @@ namespace ScreensConnect
 
             WebClient myWebClient = new WebClient();
             myWebClient.DownloadStringCompleted += new DownloadStringCompletedEventHandler(diggService_DownloadStringCompleted);  
-            Uri url = new Uri("https://oui-service.example/app/ouifile");
+            Uri url = new Uri(AppSettings.OUIFileURL);
             // Asynchronous. The constructor continues while a lookup may still read the old file,
             // or the bundled one if no local file exists yet.
             myWebClient.DownloadStringAsync(url);
@@ -659,7 +659,19 @@ namespace ScreensConnect
 
             // Works only for hosts on the local link. The return value is a Win32 error code, and
             // 0 means success.
-            int ret = Win32.SendARP(dstAddr, srcAddr, macAddr, ref physLen);
+            int ret;
+            try
+            {
+                ret = Win32.SendARP(dstAddr, srcAddr, macAddr, ref physLen);
+            }
+            catch (DllNotFoundException)
+            {
+                // iphlpapi exists only on Windows; elsewhere the kernel's ARP table holds the answer.
+                string[] fields = File.ReadAllLines("/proc/net/arp").Select(l => l.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)).FirstOrDefault(f => f[0] == ip.ToString());
+                ret = fields == null ? 67 : 0;
+                if (fields != null)
+                    macAddr = PhysicalAddress.Parse(fields[3].Replace(':', '-').ToUpperInvariant()).GetAddressBytes();
+            }
             
             if (ret != 0)
             {

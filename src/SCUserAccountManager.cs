@@ -34,7 +34,7 @@ using System.Xml.Serialization;
 using Microsoft.Win32;
 
 using Timer = System.Timers.Timer;
-using Makaretu.Dns;
+
 using SentrySdk = Sentry.SentrySdk;
 
 namespace ScreensConnect
@@ -49,28 +49,28 @@ namespace ScreensConnect
     {
         /*----------------------------------------------------------------------------*/
         #region Messages Definition
-        private readonly String kSCURLPrefix = "https://accounts.example/app/6.0/";        
-        private readonly String kSCAuthPrefix = "https://accounts.example/auth/";
-        private readonly String kSCUserURLPrefix = "https://accounts.example/app/6.0/client/";
-        private readonly String kSCSendVerifEmailURL = "https://accounts.example/app/6.0/client/sendVerificationEmail.php";
-        private readonly String kSCComputerURLPrefix = "https://accounts.example/app/6.0/computer/";
-        private readonly String kS2FAURLPrefix = "https://accounts.example/app/6.0/2FA/";
+        private readonly String kSCURLPrefix = AppSettings.AccountServer + "/app/6.0/";        
+        private readonly String kSCAuthPrefix = AppSettings.AccountServer + "/auth/";
+        private readonly String kSCUserURLPrefix = AppSettings.AccountServer + "/app/6.0/client/";
+        private readonly String kSCSendVerifEmailURL = AppSettings.AccountServer + "/app/6.0/client/sendVerificationEmail.php";
+        private readonly String kSCComputerURLPrefix = AppSettings.AccountServer + "/app/6.0/computer/";
+        private readonly String kS2FAURLPrefix = AppSettings.AccountServer + "/app/6.0/2FA/";
         /// <summary>
         /// Each endpoint receives a form POST built by SendRequest and answers with a JSON body
         /// that is deserialized into ComputerResult or AuthStatusResult.
         /// </summary>
-        private readonly String kSCUserSignInURL = "https://accounts.example/app/6.0/computer/signin.php";
-        private readonly String kSCUserSignInWithPartnerURL = "https://accounts.example/app/6.0/computer/signinwpartner.php";
-        private readonly String kSignInConfirmUrl = "https://accounts.example/app/6.0/computer/signinConfirm.php";
-        private readonly String kResendCodeUrl = "https://accounts.example/app/6.0/computer/resendVerificationCode.php";
-        private readonly String kSCUserSignOutURL = "https://accounts.example/app/6.0/computer/signout.php";
-        private readonly String kSCComputerUpdateURL = "https://accounts.example/app/6.0/computer/updateWin.php";
-        private readonly String kSCConnectionTestIP = "https://accounts.example/app/6.0/computer/publicIPCheck.php";
-        private readonly String kSignInStatusUrl = "https://accounts.example/app/6.0/computer/signinStatus.php";
-        private readonly String kUpdate2FAUrl = "https://accounts.example/app/6.0/2FA/update2FA.php";
-        private readonly String kSignInWithAppleStartURL = "https://accounts.example/auth/apple/start/?login_token=";
-        private readonly String kSignInWithAppleStatusURL = "https://accounts.example/auth/apple/status/index.php";
-        private readonly String kSignInWithAppleValidateURL = "https://accounts.example/auth/apple/validate/";
+        private readonly String kSCUserSignInURL = AppSettings.AccountServer + "/app/6.0/computer/signin.php";
+        private readonly String kSCUserSignInWithPartnerURL = AppSettings.AccountServer + "/app/6.0/computer/signinwpartner.php";
+        private readonly String kSignInConfirmUrl = AppSettings.AccountServer + "/app/6.0/computer/signinConfirm.php";
+        private readonly String kResendCodeUrl = AppSettings.AccountServer + "/app/6.0/computer/resendVerificationCode.php";
+        private readonly String kSCUserSignOutURL = AppSettings.AccountServer + "/app/6.0/computer/signout.php";
+        private readonly String kSCComputerUpdateURL = AppSettings.AccountServer + "/app/6.0/computer/updateWin.php";
+        private readonly String kSCConnectionTestIP = AppSettings.AccountServer + "/app/6.0/computer/publicIPCheck.php";
+        private readonly String kSignInStatusUrl = AppSettings.AccountServer + "/app/6.0/computer/signinStatus.php";
+        private readonly String kUpdate2FAUrl = AppSettings.AccountServer + "/app/6.0/2FA/update2FA.php";
+        private readonly String kSignInWithAppleStartURL = AppSettings.AccountServer + "/auth/apple/start/?login_token=";
+        private readonly String kSignInWithAppleStatusURL = AppSettings.AccountServer + "/auth/apple/status/index.php";
+        private readonly String kSignInWithAppleValidateURL = AppSettings.AccountServer + "/auth/apple/validate/";
         /// <summary>
         /// Base64 key and IV bytes for the RC2 transforms in encrypt and decrypt; both methods must
         /// use the same pair for decrypt to reverse encrypt.
@@ -534,7 +534,8 @@ namespace ScreensConnect
                 screensId,
                 password,
                 authType,
-                SignOutLocally);
+                SignOutLocally,
+                null);
         }
 
         private CancellationToken GetAuthenticatedOperationsToken()
@@ -1797,7 +1798,7 @@ namespace ScreensConnect
 
         public bool isPasswordValid(String password)
         {
-            return AppSettings.GetPassword() != "";
+            return AppSettings.GetPassword() == password;
         }
 
         public String lastScreensID()

@@ -77,7 +77,7 @@ namespace ScreensConnect
 
         private void forgotPasswordLink_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
-            SCHTTPUtils.OpenUrl("https://accounts.example/forgot");
+            SCHTTPUtils.OpenUrl(AppSettings.AccountServer + "/forgot");
         }
 
         /// <summary>
@@ -138,12 +138,12 @@ namespace ScreensConnect
 
         private void linkCreateAccount_LinkClicked_1(object sender, LinkLabelLinkClickedEventArgs e)
         {
-            SCHTTPUtils.OpenUrl("https://accounts.example/create");
+            SCHTTPUtils.OpenUrl(AppSettings.AccountServer + "/create");
         }
 
         private void forgotPasswordLink_LinkClicked_1(object sender, LinkLabelLinkClickedEventArgs e)
         {
-            SCHTTPUtils.OpenUrl("https://accounts.example/forgot");
+            SCHTTPUtils.OpenUrl(AppSettings.AccountServer + "/forgot");
         }
 
         protected override void Dispose(bool disposing)

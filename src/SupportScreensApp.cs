@@ -12,7 +12,7 @@ using System.Net.NetworkInformation;
 using System.ComponentModel;
 using System.Drawing;
 using Open.Nat;
-using Makaretu.Dns;
+
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -31,6 +31,29 @@ namespace ScreensConnect
         private static readonly Mutex scMutex = new Mutex(true, scMutName);
         private static readonly Mutex scGlobalMutex = new Mutex(true, "Global\\" + scMutName);
 
+        private static System.IO.FileStream instanceLock;
+
+        /// <summary>
+        /// Named mutexes are not shared between processes outside Windows, so there a lock on a
+        /// file in the temporary folder tells whether another instance runs.
+        /// </summary>
+        internal static bool IsOnlyInstance()
+        {
+            if (System.Environment.OSVersion.Platform == PlatformID.Win32NT)
+                return true;
+            try
+            {
+                instanceLock = new System.IO.FileStream(System.IO.Path.Combine(System.IO.Path.GetTempPath(), scMutName + ".lock"),
+                    System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite);
+                instanceLock.Lock(0, 1);
+                return true;
+            }
+            catch (System.IO.IOException)
+            {
+                return false;
+            }
+        }
+
         /// <summary>
         /// Main entry point of the ScreensConnect application with Sentry integration.
         /// Ensures that only one instance runs at a time and logs any unhandled exceptions to Sentry.
@@ -39,10 +62,10 @@ namespace ScreensConnect
         static void Main()
         {
             // Ensure only one instance is running
-            if (scMutex.WaitOne(0, true))
+            if (scMutex.WaitOne(0, true) && IsOnlyInstance())
             {
                 // Set DPI awareness for Windows Vista and later
-                if (System.Environment.OSVersion.Version.Major >= 6)
+                if (System.Environment.OSVersion.Version.Major >= 6 && System.Environment.OSVersion.Platform == PlatformID.Win32NT)
                 {
                     SetProcessDPIAware();
                 }
