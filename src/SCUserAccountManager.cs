@@ -1810,7 +1810,7 @@ namespace ScreensConnect
         /// Subkey under HKEY_CURRENT_USER that the constructor creates and the port accessors read
         /// and write; both port values are stored as DWORDs.
         /// </summary>
-        const string STR_SOFTWARERVATION     = "SOFTWARE\\Garnenix\\ScreensConnect";
+        internal const string STR_SOFTWARERVATION = "SOFTWARE\\Garnenix\\ScreensConnect";
         const string STR_VNC_PORT            = "vncPort";
         const string STR_SSH_PORT            = "sshPort";
 
