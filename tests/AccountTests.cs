@@ -20,7 +20,14 @@ namespace ScreensConnect.Tests
             Assert.Equal("user@example.com", restarted.lastScreensID());
             Assert.True(restarted.isPasswordValid("correct-horse"));
             Assert.False(restarted.isPasswordValid("wrong"));
-            Assert.Equal(21, (await restarted.fetchScreensIdStatus()).Item2);
+            // The constructor starts its own status fetch; a call during it answers -2.
+            var status = await restarted.fetchScreensIdStatus();
+            for (int tries = 0; status.Item2 == -2 && tries < 50; tries++)
+            {
+                await Task.Delay(100);
+                status = await restarted.fetchScreensIdStatus();
+            }
+            Assert.Equal(21, status.Item2);
 
             var (signedOut, _, _) = await restarted.signOut();
             Assert.True(signedOut);
