@@ -60,7 +60,12 @@ namespace ScreensConnect
 
             portMapper = new SCPortMapper();
             portMapper.PortMappingIsSupportedEvent += description => SetMappingStatus("UPnP router found: " + description);
-            portMapper.PortMappingNotSupportedEvent += error => SetMappingStatus("Port mapping not supported: " + error);
+            portMapper.PortMappingNotSupportedEvent += error =>
+            {
+                // The error can carry a stack trace, so it goes to the log and not the menu.
+                Console.WriteLine("Port mapping not supported: " + error);
+                SetMappingStatus("Port mapping not supported");
+            };
             portMapper.FoundExternalIPAddressEvent += ip => BeginInvoke((MethodInvoker)(() => FoundExternalIPAddress(ip)));
             portMapper.ExternalIPAddressErrorEvent += error => BeginInvoke((MethodInvoker)(async () => await ExternalIPAddressError(error)));
             portMapper.GotPortMappedToEvent += (internalPort, external) => BeginInvoke((MethodInvoker)(async () =>
@@ -153,7 +158,17 @@ namespace ScreensConnect
             }
             appleSignInRunning = true;
             RefreshMenu();
-            (bool success, string id, string message) = await userAccountManager.StartSignInWithApple();
+            bool success = false;
+            string id = null, message;
+            try
+            {
+                (success, id, message) = await userAccountManager.StartSignInWithApple();
+            }
+            catch (System.ComponentModel.Win32Exception ex)
+            {
+                // The browser could not be started.
+                message = ex.Message;
+            }
             appleSignInRunning = false;
             await PartnerSignedIn(success, id, message, SCAuthType.Apple);
         }

@@ -114,15 +114,21 @@ namespace ScreensConnect
         public static void GetScrapingResponse(IAsyncResult result)
         {
         }
+        /// <summary>
+        /// Opens the URL in the default browser by shell execution. Mono on Linux cannot shell
+        /// execute a URL, so there the URL is handed to xdg-open.
+        /// </summary>
+        internal static System.Diagnostics.ProcessStartInfo BrowserStartInfo(string url)
+        {
+            return Environment.OSVersion.Platform == PlatformID.Unix
+                ? new System.Diagnostics.ProcessStartInfo("xdg-open", url)
+                : new System.Diagnostics.ProcessStartInfo { FileName = url, UseShellExecute = true };
+        }
         public static void OpenUrl(string url)
         {
             try
             {
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
-                {
-                    FileName = url,
-                    UseShellExecute = true
-                });
+                System.Diagnostics.Process.Start(BrowserStartInfo(url));
             }
             catch (Exception ex)
             {

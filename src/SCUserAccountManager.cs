@@ -1018,12 +1018,9 @@ namespace ScreensConnect
             {
                 String loginToken = Guid.NewGuid().ToString();
 
-                // UseShellExecute lets Windows open the URL in the default browser. An exception
-                // from Process.Start skips polling but still runs the cleanup in finally.
-                Process.Start(new ProcessStartInfo {
-                    FileName = kSignInWithAppleStartURL + loginToken,
-                    UseShellExecute = true
-                });
+                // The URL opens in the default browser. An exception from Process.Start skips
+                // polling but still runs the cleanup in finally.
+                Process.Start(SCHTTPUtils.BrowserStartInfo(kSignInWithAppleStartURL + loginToken));
 
                 Dictionary<String, String> parameters = new Dictionary<string, string>
                 {
