@@ -24,6 +24,8 @@ namespace ScreensConnect
             get
             {
                 aes.Mode = CipherMode.ECB;
+                // One block without padding; with padding the decryptor holds the block back.
+                aes.Padding = PaddingMode.None;
                 aes.KeySize = 128;
                 aes.Key = TXT_AES_KEY;
                 return aes;

@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xunit;
+using static ScreensConnect.Tests.Support;
 
 namespace ScreensConnect.Tests
 {
@@ -38,12 +43,88 @@ namespace ScreensConnect.Tests
         public async Task SignInRefusesWrongPasswordAndEmptyFields()
         {
             var manager = new SCUserAccountManager();
+            manager.SignOutLocally();
             Assert.Equal(20, (await manager.signIn("user@example.com", "nope")).Item2);
             Assert.Equal(19, (await manager.signIn("nobody@example.com", "nope")).Item2);
+            Assert.Equal(-1, (await manager.signIn("not-an-email", "nope")).Item2);
             var empty = await manager.signIn("", "");
             Assert.False(empty.Item1);
             Assert.Equal(-1, empty.Item2);
             Assert.False(manager.isSignedIn());
+        }
+
+        [Fact]
+        public async Task TwoFactorSignInTakesTheResentCode()
+        {
+            string LastCode() => Regex.Matches(Log("account-server.log"), @"verification code for 2fa@example\.com is (\d+)").Cast<Match>().Last().Groups[1].Value;
+            var manager = new SCUserAccountManager();
+            Assert.Equal(42, (await manager.signIn("2fa@example.com", "battery-staple")).Item2);
+            string first = LastCode();
+            Assert.Equal(43, (await manager.veryfySignIn("2fa@example.com", "battery-staple", first == "000000" ? "000001" : "000000")).Item2);
+            Assert.Equal(42, (await manager.resendVerificationCode("2fa@example.com", "battery-staple")).Item2);
+            var (success, statusCode, _, _) = await manager.veryfySignIn("2fa@example.com", "battery-staple", LastCode());
+            Assert.True(success);
+            Assert.Equal(21, statusCode);
+            Assert.True(manager.isSignedIn());
+            Assert.True(manager.wants2fa());
+        }
+
+        [Fact]
+        public async Task AppleSignInRunsThroughTheBrowser()
+        {
+            var manager = new SCUserAccountManager();
+            var (success, id, message) = await manager.StartSignInWithApple();
+            Assert.True(success, message);
+            Assert.True((await manager.SignInWithPartner(id, SCAuthType.Apple)).Item1);
+            Assert.Equal(id, manager.lastScreensID());
+            Assert.Equal(SCAuthType.Apple, AppSettings.GetAuthType());
+        }
+
+        [Fact]
+        public async Task GoogleIdentifierSignsInAsPartner()
+        {
+            var manager = new SCUserAccountManager();
+            Assert.Equal(21, (await manager.SignInWithPartner("108234567890", SCAuthType.Google)).Item2);
+            Assert.True(manager.isPasswordValid("108234567890.google.com"));
+            Assert.Equal(-1, (await manager.SignInWithPartner("108234567890", SCAuthType.Email)).Item2);
+        }
+
+        [Fact]
+        public async Task TwoFactorPreferenceIsKeptByTheServer()
+        {
+            var manager = new SCUserAccountManager();
+            Assert.True((await manager.SignInWithPartner("preference.user", SCAuthType.Apple)).Item1);
+            Assert.True(await DismissingMessageBoxes(() => manager.update2FAPreference(true)));
+            Assert.True(manager.wants2fa());
+            Assert.Equal(42, (await manager.SignInWithPartner("preference.user", SCAuthType.Apple)).Item2);
+        }
+
+        [Fact]
+        public async Task ComputerUpdateReachesTheServerOnce()
+        {
+            var manager = new SCUserAccountManager();
+            await manager.signIn("user@example.com", "correct-horse");
+            Task<(bool, string, string, bool, TimeSpan?, bool)> Update() => manager.sendUpdateToServerAsync(IPAddress.Parse("198.51.100.7"), null, 12345,
+                SCUserAccountManager.PCMappingMode.PCMappingModeAuto, "Unknown", new Dictionary<string, string> { { "OSVersion", "test" } }, "mapped");
+            var result = await Update();
+            Assert.True(result.Item1, result.Item3);
+            string log = Log("account-server.log");
+            Assert.Contains("\"UUID\": \"" + AppSettings.GetUUID() + "\", \"IPAddress\": \"198.51.100.7\", \"SCServicePort\": \"12345\"", log);
+            // The same update again is not sent.
+            Assert.True((await Update()).Item1);
+            Assert.Equal(log, Log("account-server.log"));
+        }
+
+        [Fact]
+        public async Task RejectedCredentialsSignOutLocally()
+        {
+            var manager = new SCUserAccountManager();
+            Assert.True((await manager.SignInWithPartner("moved.user", SCAuthType.Google)).Item1);
+            AppSettings.SetPassword("changed elsewhere");
+            var result = await manager.sendUpdateToServerAsync(IPAddress.Loopback, null, 1, SCUserAccountManager.PCMappingMode.PCMappingModeAuto, "Unknown", null, "");
+            Assert.True(result.Item4);
+            Assert.False(manager.isSignedIn());
+            Assert.Equal("", AppSettings.GetCurrentScreensID());
         }
 
         [Fact]
