@@ -27,9 +27,10 @@ namespace ScreensConnect.Tests
 
             await mapper.TryMappingPort(5900);
             int external = await WithTimeout(mapped.Task);
-            Assert.Contains("mapped TCP " + external + " -> ", Log("router.log"));
+            string log = Log("router.log");
+            Assert.Contains("mapped TCP " + external + " -> ", log);
             Assert.True(await mapper.RemovePortMappings());
-            Assert.Contains("removed TCP " + external, Log("router.log"));
+            Assert.Contains("removed TCP " + external, Log("router.log").Substring(log.Length));
         }
 
         [Fact]

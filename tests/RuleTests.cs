@@ -19,7 +19,8 @@ namespace ScreensConnect.Tests
         private static Func<CancellationToken, Task<ServerResponse>> Replies(params (HttpStatusCode?, string)[] replies)
         {
             int next = 0;
-            return token => Task.FromResult(new ServerResponse { StatusCode = replies[next].Item1, Body = replies[next++].Item2 });
+            // The last reply repeats.
+            return token => { var reply = replies[Math.Min(next++, replies.Length - 1)]; return Task.FromResult(new ServerResponse { StatusCode = reply.Item1, Body = reply.Item2 }); };
         }
 
         [Fact]
@@ -49,8 +50,8 @@ namespace ScreensConnect.Tests
         [Fact]
         public async Task EndsOnHttpErrorsAndMalformedReplies()
         {
-            var notFound = Enumerable.Repeat(((HttpStatusCode?)HttpStatusCode.NotFound, ""), 7).ToArray();
-            Assert.Equal("Sign in with Apple session could not be initialized (HTTP 404).", (await Poller().PollAsync(Replies(notFound), CancellationToken.None)).Message);
+            Assert.Equal("Sign in with Apple session could not be initialized (HTTP 404).", (await Poller().PollAsync(Replies((HttpStatusCode.NotFound, "")), CancellationToken.None)).Message);
+            Assert.Equal(6, delays.Count);
             Assert.Equal("Sign in with Apple server returned HTTP 404.",
                 (await Poller().PollAsync(Replies((HttpStatusCode.OK, "{}"), (HttpStatusCode.NotFound, "")), CancellationToken.None)).Message);
             Assert.Equal("Sign in with Apple server returned HTTP 400.", (await Poller().PollAsync(Replies((HttpStatusCode.BadRequest, "")), CancellationToken.None)).Message);
@@ -97,6 +98,7 @@ namespace ScreensConnect.Tests
             var unlisted = ((bool, int, string, string))handle.Invoke(manager, new object[] { new ComputerResult { statusCode = 99 }, "user@example.com", "p", SCAuthType.Email });
             Assert.Equal((false, 99, "user@example.com", Resources.STR_ERROR_NETWORK_DOWN), unlisted);
             Assert.Equal(-1, (((bool, int, string, string))handle.Invoke(manager, new object[] { null, "user@example.com", "p", SCAuthType.Email })).Item2);
+            manager.SignOutLocally();
         }
     }
 }
