@@ -115,8 +115,8 @@ namespace ScreensConnect
         {
         }
         /// <summary>
-        /// Opens the URL in the default browser by shell execution. Mono on Linux cannot shell
-        /// execute a URL, so there the URL is handed to xdg-open.
+        /// The start info that opens the URL in the default browser by shell execution. Mono on
+        /// Linux cannot shell execute a URL, so there the URL is handed to xdg-open.
         /// </summary>
         internal static System.Diagnostics.ProcessStartInfo BrowserStartInfo(string url)
         {
