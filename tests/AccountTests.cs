@@ -10,17 +10,36 @@ using static ScreensConnect.Tests.Support;
 namespace ScreensConnect.Tests
 {
     // Runs against stubs/AccountServer, started by tests/run with the accounts in accounts.txt.
-    public class AccountTests
+    public class AccountTests : IDisposable
     {
+        // Each test ends signed out, with the status fetches its managers started cancelled, so that
+        // a late reply for one test's account cannot sign out the next test's.
+        private readonly List<SCUserAccountManager> managers = new List<SCUserAccountManager>();
+
+        private SCUserAccountManager Manager()
+        {
+            managers.Add(new SCUserAccountManager());
+            return managers.Last();
+        }
+
+        public void Dispose()
+        {
+            foreach (SCUserAccountManager manager in managers)
+            {
+                manager.SignOutLocally();
+                manager.Dispose();
+            }
+        }
+
         [Fact]
         public async Task EmailSignInIsKeptAcrossARestart()
         {
-            var manager = new SCUserAccountManager();
+            var manager = Manager();
             var (success, statusCode, id, _) = await manager.signIn("user@example.com", "correct-horse");
             Assert.True(success);
             Assert.Equal(21, statusCode);
 
-            var restarted = new SCUserAccountManager();
+            var restarted = Manager();
             Assert.True(restarted.isSignedIn());
             Assert.Equal("user@example.com", restarted.lastScreensID());
             Assert.True(restarted.isPasswordValid("correct-horse"));
@@ -36,13 +55,13 @@ namespace ScreensConnect.Tests
 
             var (signedOut, _, _) = await restarted.signOut();
             Assert.True(signedOut);
-            Assert.False(new SCUserAccountManager().isSignedIn());
+            Assert.False(Manager().isSignedIn());
         }
 
         [Fact]
         public async Task SignInRefusesWrongPasswordAndEmptyFields()
         {
-            var manager = new SCUserAccountManager();
+            var manager = Manager();
             manager.SignOutLocally();
             Assert.Equal(20, (await manager.signIn("user@example.com", "nope")).Item2);
             Assert.Equal(19, (await manager.signIn("nobody@example.com", "nope")).Item2);
@@ -57,7 +76,7 @@ namespace ScreensConnect.Tests
         public async Task TwoFactorSignInTakesTheResentCode()
         {
             string LastCode() => Regex.Matches(Log("account-server.log"), @"verification code for 2fa@example\.com is (\d+)").Cast<Match>().Last().Groups[1].Value;
-            var manager = new SCUserAccountManager();
+            var manager = Manager();
             Assert.Equal(42, (await manager.signIn("2fa@example.com", "battery-staple")).Item2);
             string first = LastCode();
             Assert.Equal(43, (await manager.veryfySignIn("2fa@example.com", "battery-staple", first == "000000" ? "000001" : "000000")).Item2);
@@ -72,7 +91,7 @@ namespace ScreensConnect.Tests
         [Fact]
         public async Task AppleSignInRunsThroughTheBrowser()
         {
-            var manager = new SCUserAccountManager();
+            var manager = Manager();
             var (success, id, message) = await manager.StartSignInWithApple();
             Assert.True(success, message);
             Assert.True((await manager.SignInWithPartner(id, SCAuthType.Apple)).Item1);
@@ -83,7 +102,7 @@ namespace ScreensConnect.Tests
         [Fact]
         public async Task GoogleIdentifierSignsInAsPartner()
         {
-            var manager = new SCUserAccountManager();
+            var manager = Manager();
             Assert.Equal(21, (await manager.SignInWithPartner("108234567890", SCAuthType.Google)).Item2);
             Assert.True(manager.isPasswordValid("108234567890.google.com"));
             Assert.Equal(-1, (await manager.SignInWithPartner("108234567890", SCAuthType.Email)).Item2);
@@ -92,7 +111,7 @@ namespace ScreensConnect.Tests
         [Fact]
         public async Task TwoFactorPreferenceIsKeptByTheServer()
         {
-            var manager = new SCUserAccountManager();
+            var manager = Manager();
             Assert.True((await manager.SignInWithPartner("preference.user", SCAuthType.Apple)).Item1);
             Assert.True(await DismissingMessageBoxes(() => manager.update2FAPreference(true)));
             Assert.True(manager.wants2fa());
@@ -102,7 +121,7 @@ namespace ScreensConnect.Tests
         [Fact]
         public async Task ComputerUpdateReachesTheServerOnce()
         {
-            var manager = new SCUserAccountManager();
+            var manager = Manager();
             await manager.signIn("user@example.com", "correct-horse");
             Task<(bool, string, string, bool, TimeSpan?, bool)> Update() => manager.sendUpdateToServerAsync(IPAddress.Parse("198.51.100.7"), null, 12345,
                 SCUserAccountManager.PCMappingMode.PCMappingModeAuto, "Unknown", new Dictionary<string, string> { { "OSVersion", "test" } }, "mapped");
@@ -118,7 +137,7 @@ namespace ScreensConnect.Tests
         [Fact]
         public async Task RejectedCredentialsSignOutLocally()
         {
-            var manager = new SCUserAccountManager();
+            var manager = Manager();
             Assert.True((await manager.SignInWithPartner("moved.user", SCAuthType.Google)).Item1);
             AppSettings.SetPassword("changed elsewhere");
             var result = await manager.sendUpdateToServerAsync(IPAddress.Loopback, null, 1, SCUserAccountManager.PCMappingMode.PCMappingModeAuto, "Unknown", null, "");
@@ -130,10 +149,10 @@ namespace ScreensConnect.Tests
         [Fact]
         public void VncAndSshPortsAreStored()
         {
-            var manager = new SCUserAccountManager();
+            var manager = Manager();
             Assert.True(manager.setVncPort(5901));
             Assert.True(manager.setSshPort(2222));
-            var restarted = new SCUserAccountManager();
+            var restarted = Manager();
             Assert.Equal(5901, restarted.getVncPort());
             Assert.Equal(2222, restarted.getSshPort());
         }
