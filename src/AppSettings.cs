@@ -16,14 +16,20 @@ namespace ScreensConnect
         public static readonly string IPEchoURL = ConfigurationManager.AppSettings["IPEchoURL"] ?? "https://garnenix.com/icanhazip";
         public static readonly string OUIFileURL = ConfigurationManager.AppSettings["OUIFileURL"] ?? "https://oui-service.example/app/ouifile";
 
+        // Mono's emulated registry loses values when threads open and close the key at once, as the
+        // background status fetches and the UI do.
+        private static readonly object RegistryLock = new object();
+
         private static object Get(string name)
         {
+            lock (RegistryLock)
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(STR_SOFTWARE_KEY))
                 return key.GetValue(name);
         }
 
         private static void Set(string name, object value, RegistryValueKind kind)
         {
+            lock (RegistryLock)
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(STR_SOFTWARE_KEY))
                 key.SetValue(name, value, kind);
         }
