@@ -20,8 +20,6 @@ namespace ScreensConnect
         internal ToolStripMenuItem accountItem, mappingItem, signInItem, appleItem, googleItem, twoFactorItem, signOutItem, quitItem;
         internal SCUserAccountManager userAccountManager;
         internal SCPortMapper portMapper;
-        internal SignInWindow signInWindow = new SignInWindow();
-        internal VerificationCodeForm verificationCodeForm = new VerificationCodeForm();
         private readonly ComputerUpdateRetryState updateRetryState = new ComputerUpdateRetryState();
         private static readonly Random jitterRandom = new Random();
         private string mappingStatus = "Looking for a UPnP router";
@@ -37,7 +35,7 @@ namespace ScreensConnect
             NotifierContextMenu = new ContextMenuStrip();
             accountItem = new ToolStripMenuItem { Enabled = false };
             mappingItem = new ToolStripMenuItem { Enabled = false };
-            signInItem = new ToolStripMenuItem("Sign In…", null, (s, e) => signInWindow.Show());
+            signInItem = new ToolStripMenuItem("Sign In…", null, (s, e) => ShowSignInWindow());
             appleItem = new ToolStripMenuItem("Sign in with Apple", null, (s, e) => SignInWithApple());
             googleItem = new ToolStripMenuItem("Sign in with Google", null, (s, e) => SignInWithGoogle());
             twoFactorItem = new ToolStripMenuItem("Two-factor authentication", null, (s, e) => ToggleTwoFactor());
@@ -56,7 +54,6 @@ namespace ScreensConnect
 
             userAccountManager = new SCUserAccountManager();
             userAccountManager.callback = signedIn => BeginInvoke((MethodInvoker)RefreshMenu);
-            signInWindow.signInWithCredentialsEvent += SignInWithCredentials;
 
             portMapper = new SCPortMapper();
             portMapper.PortMappingIsSupportedEvent += description => SetMappingStatus("UPnP router found: " + description);
@@ -99,9 +96,12 @@ namespace ScreensConnect
             BeginInvoke((MethodInvoker)RefreshMenu);
         }
 
+        // An account stored as unverified counts as signed out.
+        private bool SignedInAndVerified() => userAccountManager.isSignedIn() && userAccountManager.isVerified();
+
         internal void RefreshMenu()
         {
-            bool signedIn = userAccountManager.isSignedIn();
+            bool signedIn = SignedInAndVerified();
             accountItem.Text = signedIn ? "Signed in as " + userAccountManager.lastScreensID() : "Not signed in";
             mappingItem.Text = mappingStatus + (externalAddress == null ? "" : string.Format(" — {0}:{1}", externalAddress, externalPort));
             signInItem.Enabled = appleItem.Enabled = googleItem.Enabled = !signedIn;
@@ -118,32 +118,44 @@ namespace ScreensConnect
             NotifierIcon.ShowBalloonTip(5000);
         }
 
-        private async void SignInWithCredentials(string screensID, string password)
+        private void ShowSignInWindow()
+        {
+            using (SignInWindow window = new SignInWindow())
+            {
+                window.signInWithCredentialsEvent += (screensID, password) => SignInWithCredentials(window, screensID, password);
+                window.ShowDialog();
+            }
+        }
+
+        private async void SignInWithCredentials(SignInWindow window, string screensID, string password)
         {
             (bool success, int statusCode, string id, string message) = await userAccountManager.signIn(screensID, password);
             if (success && statusCode == 42)
             {
-                verificationCodeForm.userAccountManager = userAccountManager;
-                verificationCodeForm.screensID = id;
-                verificationCodeForm.password = password;
-                verificationCodeForm.callback = verified =>
+                using (VerificationCodeForm form = new VerificationCodeForm())
                 {
-                    if (verified)
-                        SignedIn();
-                    else
-                        signInWindow.updateStatusText("The verification code was not accepted.");
-                };
-                verificationCodeForm.Show();
+                    form.userAccountManager = userAccountManager;
+                    form.screensID = id;
+                    form.password = password;
+                    form.callback = verified =>
+                    {
+                        if (verified)
+                            SignedIn(window);
+                        else
+                            window.updateStatusText("The verification code was not accepted.");
+                    };
+                    form.ShowDialog();
+                }
             }
             else if (success)
-                SignedIn();
+                SignedIn(window);
             else
-                signInWindow.updateStatusText(NetworkInterface.GetIsNetworkAvailable() ? message : Resources.STR_ERROR_NETWORK_DOWN);
+                window.updateStatusText(NetworkInterface.GetIsNetworkAvailable() ? message : Resources.STR_ERROR_NETWORK_DOWN);
         }
 
-        private void SignedIn()
+        private void SignedIn(SignInWindow window)
         {
-            signInWindow.Hide();
+            window?.Hide();
             RefreshMenu();
             updateRetryState.ResetAfterMeaningfulEvent();
             _ = SendComputerUpdate(false);
@@ -184,7 +196,7 @@ namespace ScreensConnect
             if (success)
                 (success, _, _, message) = await userAccountManager.SignInWithPartner(id, authType);
             if (success)
-                SignedIn();
+                SignedIn(null);
             else
             {
                 ShowError(message);
@@ -244,7 +256,7 @@ namespace ScreensConnect
 
         private async Task SendComputerUpdate(bool scheduled)
         {
-            if (externalAddress == null || !userAccountManager.isSignedIn())
+            if (externalAddress == null || !SignedInAndVerified())
                 return;
             if (!(scheduled ? updateRetryState.TryBeginScheduledRequest() : updateRetryState.TryBeginRequest()))
                 return;
