@@ -2,8 +2,9 @@
 # Stand-in for the Screens account server, which can't be reached here. It keeps accounts in
 # memory (from accounts.txt beside it or --account email:password[:2fa]), answers each endpoint
 # the program calls with the JSON it reads, computed from the request, and logs what it receives.
-# Usage: server.py PORT [--account email:password[:2fa]] ...
-import json, random, secrets, sys, time
+# With --state FILE it keeps its accounts and signed-in computers in FILE across its own restarts.
+# Usage: server.py PORT [--state FILE] [--account email:password[:2fa]] ...
+import json, random, secrets, sys, threading, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from pathlib import Path
 from urllib.parse import parse_qs, urlparse
@@ -18,6 +19,13 @@ codes = {}          # email -> (code, issued at)
 computers = {}      # UUID -> email signed in on it
 apple_tokens = {}   # login_token -> (user_id, token) once approved, None while waiting
 apple_users = {}    # user_id -> token
+state_file = None   # Path the accounts and computers are written to, with --state
+state_lock = threading.Lock()
+
+
+def save_state():
+    with state_lock:
+        state_file.write_text(json.dumps({"accounts": accounts, "computers": computers}))
 
 
 def add_account(spec):
@@ -142,6 +150,8 @@ def apple_validate(form):
     return {"success": valid, "user_id": user_id if valid else None}
 
 
+CHANGES_STATE = {"/app/6.0/computer/signin.php", "/app/6.0/computer/signinwpartner.php",
+                 "/app/6.0/computer/signinConfirm.php", "/app/6.0/2FA/update2FA.php", "/app/6.0/computer/signout.php"}
 POSTS = {
     "/app/6.0/computer/signin.php": sign_in,
     "/app/6.0/computer/signinwpartner.php": lambda f: sign_in(f, partner=True),
@@ -173,6 +183,8 @@ class Handler(BaseHTTPRequestHandler):
             self.reply(*apple_status(form))
         elif path in POSTS:
             self.reply(200, POSTS[path](form))
+            if state_file and path in CHANGES_STATE:
+                save_state()
         else:
             self.reply(404, {"statusCode": 99, "message": "Unknown endpoint"})
 
@@ -200,6 +212,12 @@ if __name__ == "__main__":
     for line in accounts_file.read_text().split() if accounts_file.exists() else []:
         add_account(line)
     args = sys.argv[2:]
+    if "--state" in args:
+        state_file = Path(args[args.index("--state") + 1])
+        if state_file.exists():
+            state = json.loads(state_file.read_text())
+            accounts.update(state["accounts"])
+            computers.update(state["computers"])
     for i, arg in enumerate(args):
         if arg == "--account":
             add_account(args[i + 1])
