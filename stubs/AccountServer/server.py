@@ -24,6 +24,8 @@ state_lock = threading.Lock()
 
 
 def save_state():
+    if state_file is None:
+        return
     with state_lock:
         state_file.write_text(json.dumps({"accounts": accounts, "computers": computers}))
 
@@ -66,6 +68,7 @@ def sign_in(form, partner=False):
         new_code(form["screensID"])
         return {"statusCode": WAITING_FOR_AUTH, "message": "Verification code sent", "wants2fa": True}
     computers[form.get("UUID", "")] = form["screensID"]
+    save_state()
     return {"statusCode": SIGNED_IN, "message": "Signed in", "wants2fa": False}
 
 
@@ -82,6 +85,7 @@ def confirm(form):
         return {"statusCode": BAD_CODE, "message": "The verification code is not valid"}
     del codes[form["screensID"]]
     computers[form.get("UUID", "")] = form["screensID"]
+    save_state()
     return {"statusCode": SIGNED_IN, "message": "Signed in", "wants2fa": account["wants2fa"]}
 
 
@@ -114,6 +118,7 @@ def update_2fa(form):
     if status != OK:
         return {"statusCode": 49, "message": "Invalid request"}
     account["wants2fa"] = form.get("wants2faw", "").lower() in ("1", "true", "yes")
+    save_state()
     return {"statusCode": TWO_FA_UPDATED, "message": "Two-factor preference updated", "wants2fa": account["wants2fa"]}
 
 
@@ -121,6 +126,7 @@ def sign_out(form):
     status, _ = check(form)
     if status != OK or computers.pop(form.get("UUID", ""), None) is None:
         return {"statusCode": ALIAS_DOES_NOT_EXIST, "message": "Computer was not signed in"}
+    save_state()
     return {"statusCode": SIGNED_OUT, "message": "Signed out"}
 
 
@@ -150,8 +156,6 @@ def apple_validate(form):
     return {"success": valid, "user_id": user_id if valid else None}
 
 
-CHANGES_STATE = {"/app/6.0/computer/signin.php", "/app/6.0/computer/signinwpartner.php",
-                 "/app/6.0/computer/signinConfirm.php", "/app/6.0/2FA/update2FA.php", "/app/6.0/computer/signout.php"}
 POSTS = {
     "/app/6.0/computer/signin.php": sign_in,
     "/app/6.0/computer/signinwpartner.php": lambda f: sign_in(f, partner=True),
@@ -183,8 +187,6 @@ class Handler(BaseHTTPRequestHandler):
             self.reply(*apple_status(form))
         elif path in POSTS:
             self.reply(200, POSTS[path](form))
-            if state_file and path in CHANGES_STATE:
-                save_state()
         else:
             self.reply(404, {"statusCode": 99, "message": "Unknown endpoint"})
 
