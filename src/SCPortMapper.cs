@@ -55,6 +55,7 @@ namespace ScreensConnect
         /// dropped rather than queued.
         /// </summary>
         private bool isWorking;
+        private readonly object isWorkingLock = new object();
         public bool isUPnPSupported { get; private set; }
 
         public IPAddress externalIPAddress;
@@ -98,13 +99,17 @@ namespace ScreensConnect
         // call this method manually if connection changes etc, and we need to re-init connections
         private async Task InitMapper()
         {
-            // Plain bool, not interlocked. Two callers on different threads can both pass this
-            // check.
-            if (isWorking)
-                return;
-            isWorking = true;
-            // Cleared first so CreatePortMapping refuses to map until a device is found again.
+            // Tested and set under the lock, so two callers on different threads cannot both pass.
+            lock (isWorkingLock)
+            {
+                if (isWorking)
+                    return;
+                isWorking = true;
+            }
+            // Cleared first so CreatePortMapping refuses to map until a device is found again, and
+            // no address from an earlier run is reported when this one finds none.
             isUPnPSupported = false;
+            externalIPAddress = null;
             string error = null;
             try
             {
@@ -125,9 +130,6 @@ namespace ScreensConnect
                     UpdateLocalIPAddress();
 
                     // if UPnP is supported, we ask the external ip address
-                    if (PortMappingIsSupportedEvent != null)
-                        PortMappingIsSupportedEvent(device.ToString());
-
                     (externalIPAddress, error) = await GetExternalIPAddress(device);
                     // Set even when the external IP lookup failed. UPnP support depends only on
                     // finding the device.
@@ -142,6 +144,8 @@ namespace ScreensConnect
             catch(Exception e)
             {
                 Console.WriteLine("An error occurred: " + e.Message);
+                error = "InitMapper: " + e.Message;
+                PortMappingNotSupportedEvent?.Invoke(error);
             }
             finally
             {
@@ -149,8 +153,8 @@ namespace ScreensConnect
                 // without being turned away.
                 isWorking = false;
             }
-            // On failure this can hold an address from an earlier run. GotDevice failure leaves
-            // externalIPAddress untouched, so a stale address is reported.
+            if (isUPnPSupported && PortMappingIsSupportedEvent != null)
+                PortMappingIsSupportedEvent(device.ToString());
             if (externalIPAddress != null)
                 FoundExternalIPAddressEvent?.Invoke(externalIPAddress);
             else if (ExternalIPAddressErrorEvent != null)
@@ -277,9 +281,12 @@ namespace ScreensConnect
         public async Task TryMappingPort(int portToMap)
         {
             // A call made while another operation is running is dropped, not delayed.
-            if (isWorking)
-                return;
-            isWorking = true;
+            lock (isWorkingLock)
+            {
+                if (isWorking)
+                    return;
+                isWorking = true;
+            }
             try
             {
                 // CreatePortMapping fires GotPortMappedToEvent or PortMappingNotSupportedEvent
@@ -365,7 +372,7 @@ namespace ScreensConnect
                 Console.WriteLine(mceText);
                 // For these codes the stored port is reset, so the next attempt picks a new random
                 // port. No event fires, because TryMappingPort retries.
-                if (errorCode == 701 || errorCode == 718)
+                if (errorCode == 728 || errorCode == 718)
                 {
                     // Conflictin port mapping - or - network lookup table full
                     AppSettings.SetExternalPort(0); // it'll try to create a new external port the next time
@@ -478,9 +485,9 @@ namespace ScreensConnect
         /// </summary>
         private void ReformatOUI(string inFilePath, string outFilePath)
         {
-            StreamReader reader = File.OpenText(inFilePath);
+            using StreamReader reader = File.OpenText(inFilePath);
             string line = reader.ReadLine();
-            StreamWriter writer = File.CreateText(outFilePath);
+            using StreamWriter writer = File.CreateText(outFilePath);
 
             uint totalLines = 0;
             uint badLines = 0;

@@ -24,7 +24,7 @@ namespace ScreensConnect
             try
             {
                 // Creates a UdpClient for reading and writing. 
-                UdpClient udpClient = new UdpClient(fakeServerAddress, 1);
+                using UdpClient udpClient = new UdpClient(fakeServerAddress, 1);
 
                 // The UdpClient will now be bound to the local IP:port (socket) that would be used
                 // if you actually were transmitting some UDP data to the fake server

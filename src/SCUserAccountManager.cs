@@ -1822,8 +1822,8 @@ namespace ScreensConnect
             if (indigoKey.GetValue(STR_VNC_PORT) != null)
             {
                 port = (int)indigoKey.GetValue(STR_VNC_PORT);
-                indigoKey.Close();
             }
+            indigoKey.Close();
             return port;
         }
 
@@ -1854,8 +1854,8 @@ namespace ScreensConnect
             if (indigoKey.GetValue(STR_SSH_PORT) != null)
             {
                 port = (int)indigoKey.GetValue(STR_SSH_PORT);
-                indigoKey.Close();
             }
+            indigoKey.Close();
             return port;
         }
 

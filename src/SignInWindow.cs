@@ -1,10 +1,10 @@
 /*
  * Collects an e-mail address and password, hands them to subscribers of
  * signInWithCredentialsEvent, and locks the inputs until updateStatusText reports back. Each
- * activation resets the window to empty, enabled fields. The sign-in button is also the Enter
- * key's button and is enabled only while both fields have text. The cancel button is the Esc
- * button and closes with DialogResult.Abort. The two links open account pages through
- * SCHTTPUtils.OpenUrl.
+ * activation outside a pending sign-in resets the window to empty, enabled fields. The sign-in
+ * button is also the Enter key's button and is enabled only while both fields have text. The
+ * cancel button is the Esc button and closes with DialogResult.Abort. The two links open account
+ * pages through SCHTTPUtils.OpenUrl.
  */
 using System;
 using System.Drawing;
@@ -58,15 +58,18 @@ namespace ScreensConnect
 
         /// <summary>
         /// Each activation clears both fields and any earlier status, so typed credentials are not
-        /// kept between showings.
+        /// kept between showings; one that comes while a sign-in is pending changes nothing, and
+        /// the sign-in button waits for both fields to be filled in.
         /// </summary>
         private void SignInWindow_Activated(object sender, EventArgs e)
         {
+            if (!cancelButton.Enabled)
+                return;
             statusText.Visible = false;
             email.Enabled = true;
             password.Enabled = true;
             cancelButton.Enabled = true;
-            signInButton.Enabled = true;
+            signInButton.Enabled = false;
             email.Text = "";
             password.Text = "";
             if (email.Text != "")

@@ -34,6 +34,24 @@ namespace ScreensConnect.Tests
         }
 
         [Fact]
+        public async Task AHandlerOfTheSupportedEventCanMapThePort()
+        {
+            var mapped = new TaskCompletionSource<int>();
+            var mapper = new SCPortMapper();
+            mapper.PortMappingIsSupportedEvent += description => mapper.TryMappingPort(5900);
+            mapper.GotPortMappedToEvent += (internalPort, externalPort) => mapped.TrySetResult(externalPort);
+            mapper.Retry();
+            try
+            {
+                Assert.Contains("mapped TCP " + await WithTimeout(mapped.Task, 30) + " -> ", Log("router.log"));
+            }
+            finally
+            {
+                await mapper.RemovePortMappings();
+            }
+        }
+
+        [Fact]
         public void ExternalAddressComesFromTheIPEcho()
         {
             Assert.Equal(IPAddress.Loopback, SCPortMapper.GetExternalIPAddressFromWeb().Item1);
