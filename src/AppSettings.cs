@@ -10,7 +10,7 @@ namespace ScreensConnect
     /// </summary>
     public static class AppSettings
     {
-        const string STR_SOFTWARE_KEY = SCUserAccountManager.STR_SOFTWARERVATION;
+        const string STR_SOFTWARE_KEY = SCUserAccountManager.STR_SOFTWARE_KEY;
 
         public static readonly string AccountServer = ConfigurationManager.AppSettings["AccountServer"] ?? "https://accounts.example";
         public static readonly string IPEchoURL = ConfigurationManager.AppSettings["IPEchoURL"] ?? "https://garnenix.com/icanhazip";

@@ -458,14 +458,14 @@ namespace ScreensConnect
                 return; // dont hit server more than once every 210 days
 
             WebClient myWebClient = new WebClient();
-            myWebClient.DownloadStringCompleted += new DownloadStringCompletedEventHandler(diggService_DownloadStringCompleted);  
+            myWebClient.DownloadStringCompleted += new DownloadStringCompletedEventHandler(ouiFile_DownloadStringCompleted);  
             Uri url = new Uri(AppSettings.OUIFileURL);
             // Asynchronous. The constructor continues while a lookup may still read the old file,
             // or the bundled one if no local file exists yet.
             myWebClient.DownloadStringAsync(url);
         }  
 
-        private void diggService_DownloadStringCompleted(object sender, DownloadStringCompletedEventArgs e)
+        private void ouiFile_DownloadStringCompleted(object sender, DownloadStringCompletedEventArgs e)
         {             
             if (e.Error == null)
             {
@@ -699,7 +699,7 @@ namespace ScreensConnect
             }
             // The first 6 hex digits of the MAC form the OUI prefix, for example 001A2B from
             // 001A2B3C4D5E. This matches the "XXXXXX Name" lines written by ReformatOUI.
-            string test = macAddr.ToString().Substring(0, 6);
+            string ouiPrefix = macAddr.ToString().Substring(0, 6);
 
             StreamReader reader = null;
             string foundManufacturer = null;
@@ -711,7 +711,7 @@ namespace ScreensConnect
                 string line = reader.ReadLine();
                 while (line != null && foundManufacturer == null)
                 {
-                    if (line.StartsWith(test))
+                    if (line.StartsWith(ouiPrefix))
                     {
                         // The name starts after the 6-digit prefix. Trim removes the separating
                         // space.

@@ -76,7 +76,7 @@ namespace ScreensConnect
         /// use the same pair for decrypt to reverse encrypt.
         /// </summary>
         private readonly String _key = "<RC2_KEY_BASE64>";
-        private readonly String _vi = "<RC2_IV_BASE64>";
+        private readonly String _iv = "<RC2_IV_BASE64>";
         /// <summary>
         /// Application status codes carried in the JSON statusCode field. The sign-in,
         /// verification, status and sign-out handlers switch on these values, and a code missing
@@ -140,7 +140,7 @@ namespace ScreensConnect
             RC2CryptoServiceProvider rc2CSP = new RC2CryptoServiceProvider();
             
             ICryptoTransform encryptor = rc2CSP.CreateEncryptor(
-                Convert.FromBase64String(_key), Convert.FromBase64String(_vi));
+                Convert.FromBase64String(_key), Convert.FromBase64String(_iv));
             
             using (MemoryStream _ms = new MemoryStream())
             {
@@ -168,7 +168,7 @@ namespace ScreensConnect
             }
             RC2CryptoServiceProvider rc2CSP = new RC2CryptoServiceProvider();
             ICryptoTransform decryptor = rc2CSP.CreateDecryptor(
-                Convert.FromBase64String(_key), Convert.FromBase64String(_vi));
+                Convert.FromBase64String(_key), Convert.FromBase64String(_iv));
             using (MemoryStream _ms = new MemoryStream(
                 Convert.FromBase64String(encryptedText)))
             {
@@ -1372,7 +1372,7 @@ namespace ScreensConnect
         /// 25 stores the account as unverified, and 43, 45, 19 and 20 report failure without
         /// storing anything.
         /// </summary>
-        public async Task<(bool, Int32, String, String)> veryfySignIn(String screensId, String password, String code)
+        public async Task<(bool, Int32, String, String)> verifySignIn(String screensId, String password, String code)
         {
             if (!ComputerUpdateResilience.IsValidAccount(
                 screensId,
@@ -1807,7 +1807,7 @@ namespace ScreensConnect
         /// Subkey under HKEY_CURRENT_USER that the constructor creates and the port accessors read
         /// and write; both port values are stored as DWORDs.
         /// </summary>
-        internal const string STR_SOFTWARERVATION = "SOFTWARE\\Garnenix\\ScreensConnect";
+        internal const string STR_SOFTWARE_KEY = "SOFTWARE\\Garnenix\\ScreensConnect";
         const string STR_VNC_PORT            = "vncPort";
         const string STR_SSH_PORT            = "sshPort";
 
@@ -1818,12 +1818,12 @@ namespace ScreensConnect
         public Int32 getVncPort()
         {
             int port = 5900;
-            RegistryKey indigoKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(STR_SOFTWARERVATION, false);
-            if (indigoKey.GetValue(STR_VNC_PORT) != null)
+            RegistryKey softwareKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(STR_SOFTWARE_KEY, false);
+            if (softwareKey.GetValue(STR_VNC_PORT) != null)
             {
-                port = (int)indigoKey.GetValue(STR_VNC_PORT);
+                port = (int)softwareKey.GetValue(STR_VNC_PORT);
             }
-            indigoKey.Close();
+            softwareKey.Close();
             return port;
         }
 
@@ -1833,12 +1833,12 @@ namespace ScreensConnect
         /// </summary>
         public bool setVncPort(Int32 vncPort)
         {
-            Microsoft.Win32.RegistryKey indigoKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(STR_SOFTWARERVATION, true);
+            Microsoft.Win32.RegistryKey softwareKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(STR_SOFTWARE_KEY, true);
             bool retVal = false;
-            if (indigoKey != null)
+            if (softwareKey != null)
             {
-                indigoKey.SetValue(STR_VNC_PORT, vncPort, RegistryValueKind.DWord);
-                indigoKey.Close();
+                softwareKey.SetValue(STR_VNC_PORT, vncPort, RegistryValueKind.DWord);
+                softwareKey.Close();
                 retVal = true;
             }
             return retVal;
@@ -1850,12 +1850,12 @@ namespace ScreensConnect
         public Int32 getSshPort()
         {
             int port = 22;
-            RegistryKey indigoKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(STR_SOFTWARERVATION, false);
-            if (indigoKey.GetValue(STR_SSH_PORT) != null)
+            RegistryKey softwareKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(STR_SOFTWARE_KEY, false);
+            if (softwareKey.GetValue(STR_SSH_PORT) != null)
             {
-                port = (int)indigoKey.GetValue(STR_SSH_PORT);
+                port = (int)softwareKey.GetValue(STR_SSH_PORT);
             }
-            indigoKey.Close();
+            softwareKey.Close();
             return port;
         }
 
@@ -1865,12 +1865,12 @@ namespace ScreensConnect
         /// </summary>
         public bool setSshPort(Int32 sshPort)
         {
-            Microsoft.Win32.RegistryKey indigoKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(STR_SOFTWARERVATION, true);
+            Microsoft.Win32.RegistryKey softwareKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(STR_SOFTWARE_KEY, true);
             bool retVal = false;
-            if (indigoKey != null)
+            if (softwareKey != null)
             {
-                indigoKey.SetValue(STR_SSH_PORT, sshPort, RegistryValueKind.DWord);
-                indigoKey.Close();
+                softwareKey.SetValue(STR_SSH_PORT, sshPort, RegistryValueKind.DWord);
+                softwareKey.Close();
                 retVal = true;
             }
             return retVal;

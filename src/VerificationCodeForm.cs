@@ -1,7 +1,7 @@
 /*
  * Asks for a six-digit verification code, checks it with the account manager, and reports the
  * result through callback when the form closes. The caller fills in userAccountManager, screensID,
- * password and callback before showing the form. verify awaits veryfySignIn with those values and
+ * password and callback before showing the form. verify awaits verifySignIn with those values and
  * closes the form on success. The resend link asks resendVerificationCode for a new code.
  */
 using System;
@@ -45,7 +45,7 @@ namespace ScreensConnect
             cancelButton.Enabled = false;
             verifyButton.Enabled = false;
             verificationCode.Enabled = false;
-            (bool success, int statusCode, string responseText, string error) verificationResult = await userAccountManager.veryfySignIn(screensID, password, verificationCode.Text);
+            (bool success, int statusCode, string responseText, string error) verificationResult = await userAccountManager.verifySignIn(screensID, password, verificationCode.Text);
             bool verificationSuccess = verificationResult.success;
             string error = verificationResult.error;
             cancelButton.Enabled = true;

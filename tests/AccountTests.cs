@@ -79,9 +79,9 @@ namespace ScreensConnect.Tests
             var manager = Manager();
             Assert.Equal(42, (await manager.signIn("2fa@example.com", "battery-staple")).Item2);
             string first = LastCode();
-            Assert.Equal(43, (await manager.veryfySignIn("2fa@example.com", "battery-staple", first == "000000" ? "000001" : "000000")).Item2);
+            Assert.Equal(43, (await manager.verifySignIn("2fa@example.com", "battery-staple", first == "000000" ? "000001" : "000000")).Item2);
             Assert.Equal(42, (await manager.resendVerificationCode("2fa@example.com", "battery-staple")).Item2);
-            var (success, statusCode, _, _) = await manager.veryfySignIn("2fa@example.com", "battery-staple", LastCode());
+            var (success, statusCode, _, _) = await manager.verifySignIn("2fa@example.com", "battery-staple", LastCode());
             Assert.True(success);
             Assert.Equal(21, statusCode);
             Assert.True(manager.isSignedIn());
