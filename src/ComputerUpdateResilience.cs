@@ -86,10 +86,10 @@ namespace ScreensConnect
                 return ComputerUpdateOutcome.TransientFailure;
 
             if (
-                response.ApplicationCode == 49 ||
-                response.ApplicationCode == 19 ||
-                response.ApplicationCode == 20 ||
-                response.ApplicationCode == 29 ||
+                response.ApplicationCode == SCUserAccountManager.kSCExternalServiceInvalidRequestEmail ||
+                response.ApplicationCode == SCUserAccountManager.kSCExternalServiceStatusScreensIdNotFound ||
+                response.ApplicationCode == SCUserAccountManager.kSCExternalServiceStatusScreensIdWrongPassword ||
+                response.ApplicationCode == SCUserAccountManager.kSCExternalServiceStatusUnregistered ||
                 response.HttpStatusCode == HttpStatusCode.Unauthorized
             )
             {
@@ -106,7 +106,7 @@ namespace ScreensConnect
             if (statusCode < 200 || statusCode >= 300)
                 return ComputerUpdateOutcome.PermanentFailure;
 
-            if (response.ApplicationCode == 0)
+            if (response.ApplicationCode == SCUserAccountManager.kSCExternalServiceStatusOK)
                 return ComputerUpdateOutcome.Success;
 
             return ComputerUpdateOutcome.PermanentFailure;

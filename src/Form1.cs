@@ -130,7 +130,7 @@ namespace ScreensConnect
         private async void SignInWithCredentials(SignInWindow window, string screensID, string password)
         {
             (bool success, int statusCode, string id, string message) = await userAccountManager.signIn(screensID, password);
-            if (success && statusCode == 42)
+            if (success && statusCode == SCUserAccountManager.kSCExternalServiceWaitingForAuth)
             {
                 using (VerificationCodeForm form = new VerificationCodeForm())
                 {

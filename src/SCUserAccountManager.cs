@@ -82,7 +82,7 @@ namespace ScreensConnect
         /// verification, status and sign-out handlers switch on these values, and a code missing
         /// from a handler's switch falls through to that handler's generic failure return.
         /// </summary>
-        const int kSCExternalServiceStatusOK = 0;
+        internal const int kSCExternalServiceStatusOK = 0;
         const int kSCExternalServiceStatusRenameOK = 1;
         const int kSCExternalServiceStatusReInstallOK = 2;
         const int kSCExternalServiceStatusValidSameComputer = 3;
@@ -95,17 +95,17 @@ namespace ScreensConnect
         const int kSCExternalServiceStatusScreensIdAlreadyExists = 16;
         const int kSCExternalServiceScreensIDCreateOK = 17;
         const int kSCExternalServiceScreensIDCreateFailed = 18;
-        const int kSCExternalServiceStatusScreensIdNotFound = 19;
-        const int kSCExternalServiceStatusScreensIdWrongPassword = 20;
+        internal const int kSCExternalServiceStatusScreensIdNotFound = 19;
+        internal const int kSCExternalServiceStatusScreensIdWrongPassword = 20;
         const int kSCExternalServiceScreensIDSignedIn = 21;
         const int kSCExternalServiceScreensIDSignedOut = 22;
         const int kSCExternalServiceVerificationEmailSent = 23;
         const int kSCExternalServiceVerificationEmailNotSent = 24;
         const int kSCExternalServiceScreensIDNotVerified = 25;
         const int kSCExternalServicePasswordResetEmailSent = 26;
-        const int kSCExternalServiceStatusUnregistered = 29;
-        const int kSCExternalServiceWaitingForAuth = 42;
-        const int kSCExternalServiceInvalidRequestEmail = 49;
+        internal const int kSCExternalServiceStatusUnregistered = 29;
+        internal const int kSCExternalServiceWaitingForAuth = 42;
+        internal const int kSCExternalServiceInvalidRequestEmail = 49;
         const int kSCExternalServiceInvalidVerificationCode = 43;
         const int kSCExternalServiceInvalidVerificationCodeRequest = 44;
         const int kSCExternalServiceVerificationCodeExpired = 45;
@@ -585,7 +585,7 @@ namespace ScreensConnect
         /// </summary>
         public SCUserAccountManager()
         {
-            using (RegistryKey regKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE\\Garnenix\\ScreensConnect", true))
+            using (RegistryKey regKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(STR_SOFTWARE_KEY, true))
             {
             }
 
@@ -866,7 +866,7 @@ namespace ScreensConnect
                 // Only statusCode 0 counts as accepted, and only then are the sent parameters
                 // remembered. A rejected or failed update is therefore sent again in full next
                 // time.
-                if (statusCode == 0)
+                if (statusCode == kSCExternalServiceStatusOK)
                 {
                     lock (_updateStateLock)
                     {
@@ -1616,7 +1616,7 @@ namespace ScreensConnect
                 switch (result.statusCode)
                 {
                     // 0 is treated the same as 21, signed in.
-                    case 0:
+                    case kSCExternalServiceStatusOK:
                     case kSCExternalServiceScreensIDSignedIn:
                     {
                         // A reply flagged unregistered signs out locally even when its status is
