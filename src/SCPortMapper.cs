@@ -345,8 +345,8 @@ namespace ScreensConnect
                         await device.DeletePortMapAsync(mapping);
                     }
                 }
-                Mapping tcpMapping = new Mapping(Protocol.Tcp, portToMap, (int)currentExternalPort, "Screens Connect TCP");
-                Mapping udpMapping = new Mapping(Protocol.Udp, portToMap, (int)currentExternalPort, "Screens Connect UDP");
+                Mapping tcpMapping = new Mapping(Protocol.Tcp, portToMap, currentExternalPort, "Screens Connect TCP");
+                Mapping udpMapping = new Mapping(Protocol.Udp, portToMap, currentExternalPort, "Screens Connect UDP");
                 // map the port
                 // Tcp protocol required for connection (obviously), 
                 // but for Bonjour (zeroconfig) to also work, we must also create Udp protocol mapping
@@ -361,7 +361,7 @@ namespace ScreensConnect
                 if (GotPortMappedToEvent != null)
                     GotPortMappedToEvent(portToMap, currentExternalPort);
 
-                return ((int)currentExternalPort, null);
+                return (currentExternalPort, null);
             }
             catch (MappingException mce)
             {

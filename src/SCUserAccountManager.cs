@@ -268,7 +268,7 @@ namespace ScreensConnect
 
             try
             {
-                _request = (HttpWebRequest)WebRequest.CreateHttp(url);
+                _request = WebRequest.CreateHttp(url);
                 _request.Method = "POST";
                 _request.ContentType = "application/x-www-form-urlencoded";
                 _request.Timeout = 30000;
@@ -1148,20 +1148,11 @@ namespace ScreensConnect
             String jsonString = await GetJsonResponse(kSCUserSignInWithPartnerURL,
                 parameters, CancellationToken.None);
 
-            int statusCode = 0;
-            String message = "";
-
             // An empty body covers a failed request, an HTTP error without a body and a request
             // refused locally. Each is reported as a missing account with code -1.
             if (string.IsNullOrEmpty(jsonString))
             {
-                statusCode = string.IsNullOrEmpty(jsonString) ?
-                    kSCExternalServiceStatusScreensIdNotFound : -2;
-
-                message = string.IsNullOrEmpty(jsonString) ?
-                    "Screens Account Does Not Exist" : "Unknown error";
-
-                return (false, -1, identifier, message);
+                return (false, -1, identifier, "Screens Account Does Not Exist");
             }
             
             try
@@ -1198,18 +1189,9 @@ namespace ScreensConnect
             String jsonString = await GetJsonResponse(kSCUserSignInURL, parameters,
                 CancellationToken.None);
             
-            int statusCode = 0;
-            String message = "";
-
             if (string.IsNullOrEmpty(jsonString))
             {
-                statusCode = string.IsNullOrEmpty(jsonString) ?
-                    kSCExternalServiceStatusScreensIdNotFound : -2;
-
-                message = string.IsNullOrEmpty(jsonString) ?
-                    "Screens Account Does Not Exist" : "Unknown error";
-
-                return (false, -1, screensId, message);
+                return (false, -1, screensId, "Screens Account Does Not Exist");
             }
 
             try
@@ -1233,20 +1215,14 @@ namespace ScreensConnect
         /// </summary>
         private (bool, int, string, string) HandleSignInResult(ComputerResult result, String screensId, String password, SCAuthType authType)
         {
-            int statusCode = 0;
-            string message = "";
-
             if (result == null)
             {
                 return (false, -1, screensId,
                     "Server returned an invalid sign-in response.");
             }
 
-            if (statusCode == 0)
-            {
-                statusCode = result.statusCode;
-                message = result.message;
-            }
+            int statusCode = result.statusCode;
+            string message = result.message;
 
             // Stored for every non-null reply, including wrong-password and not-found replies, so
             // GetAuthType reflects the last attempt until a sign-out clears it.
@@ -1326,8 +1302,6 @@ namespace ScreensConnect
             }
 
             String jsonString = response.Body;
-            
-            int statusCode = 0;
 
             if (string.IsNullOrWhiteSpace(jsonString))
             {
@@ -1337,10 +1311,7 @@ namespace ScreensConnect
             try
             {
                 var result = JsonSerializer.Deserialize<ComputerResult>(jsonString);
-                if (statusCode == 0)
-                {
-                    statusCode = result.statusCode;
-                }
+                int statusCode = result.statusCode;
                 
                 if (statusCode == kSCExternalServiceInvalidRequestEmail)
                 {
@@ -1396,24 +1367,15 @@ namespace ScreensConnect
 
             if (string.IsNullOrEmpty(jsonString))
             {
-                statusCode = string.IsNullOrEmpty(jsonString) ?
-                    kSCExternalServiceStatusScreensIdNotFound : -2;
-
-                message = string.IsNullOrEmpty(jsonString) ?
-                    "Screens Account Does Not Exist" : "Unknown error";
-
-                return (false, -1, screensId, message);
+                return (false, -1, screensId, "Screens Account Does Not Exist");
             }
 
             try
             {
                 var result = JsonSerializer.Deserialize<ComputerResult>(jsonString);
 
-                if (statusCode == 0)
-                {
-                    statusCode = result.statusCode;
-                    message = result.message;
-                }
+                statusCode = result.statusCode;
+                message = result.message;
 
                 switch (statusCode)
                 {
@@ -1489,23 +1451,14 @@ namespace ScreensConnect
 
             if (string.IsNullOrEmpty(jsonString))
             {
-                statusCode = string.IsNullOrEmpty(jsonString) ?
-                    kSCExternalServiceStatusScreensIdNotFound : -2;
-
-                message = string.IsNullOrEmpty(jsonString) ?
-                    "Screens Account Does Not Exist" : "Unknown error";
-
-                return (false, -1, screensId, message);
+                return (false, -1, screensId, "Screens Account Does Not Exist");
             }
             
             try
             {
-                if (statusCode == 0)
-                {
-                    var result = JsonSerializer.Deserialize<ComputerResult>(jsonString);
-                    statusCode = result.statusCode;
-                    message = result.message;
-                }
+                var result = JsonSerializer.Deserialize<ComputerResult>(jsonString);
+                statusCode = result.statusCode;
+                message = result.message;
             }
             catch (JsonException ex)
             {
@@ -1567,7 +1520,6 @@ namespace ScreensConnect
                 return (false, -2, "Account status request already in progress.");
             }
 
-            int statusCode = 0;
             String message = "";
 
             try

@@ -45,9 +45,7 @@ namespace ScreensConnect
             cancelButton.Enabled = false;
             verifyButton.Enabled = false;
             verificationCode.Enabled = false;
-            (bool success, int statusCode, string responseText, string error) verificationResult = await userAccountManager.verifySignIn(screensID, password, verificationCode.Text);
-            bool verificationSuccess = verificationResult.success;
-            string error = verificationResult.error;
+            (bool verificationSuccess, _, _, string error) = await userAccountManager.verifySignIn(screensID, password, verificationCode.Text);
             cancelButton.Enabled = true;
             verifyButton.Enabled = true;
             verificationCode.Enabled = true;
@@ -120,9 +118,7 @@ namespace ScreensConnect
         /// </summary>
         private async void resendCodeLink_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
-            (bool success, int statusCode, string responseText, string error) resendResult = await userAccountManager.resendVerificationCode(screensID, password);
-            bool resendSuccess = resendResult.success;
-            string error = resendResult.error;
+            (bool resendSuccess, _, _, string error) = await userAccountManager.resendVerificationCode(screensID, password);
             if (!resendSuccess)
             {
                 errorLabel.Text = LocalizationHelper.GetLocalizedString(error);
